@@ -5,7 +5,6 @@ using System.Threading;
 using InTheHand.Net;
 using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
-using InTheHand.Net.Bluetooth.AttributeIds;
 using WiimoteLib;
 using System.Diagnostics;
 
@@ -146,12 +145,14 @@ namespace BTTest1
                                 else
                                 {
                                     TimeSpan aux = timeoutFix[device.DeviceAddress].counter.Subtract(deltaTime);
+                                    timeoutFix[device.DeviceAddress].counter = aux;
                                     if (aux.TotalSeconds <= 0)
                                     {
                                         --timeoutFix[device.DeviceAddress].retryCount;
                                         if (timeoutFix[device.DeviceAddress].retryCount >= 0)
                                         {
                                             Console.WriteLine("Please press 1+2 again to complete the connection process");
+                                            timeoutFix[device.DeviceAddress].counter = new TimeSpan(0, 0, 20);
                                         }
                                         else
                                         {

@@ -1,0 +1,87 @@
+using System.Diagnostics;
+using System.Linq;
+using Xunit;
+
+namespace WiimoteDaemon.Tests
+{
+    public class DaemonTests
+    {
+        const string Attempting = "Attempting to connect to Nintendo RVL-CNT-01";
+        const string Connected = "Nintendo RVL-CNT-01 succesfully connected";
+
+        [Fact]
+        public void StartNeedsConfigIni()
+        {
+            using (Daemon daemon = new Daemon("", false))
+            {
+                Assert.True(daemon.Process.WaitForExit(20000));
+                Assert.Contains("config.ini", daemon.Process.StandardError.ReadToEnd());
+            }
+        }
+
+        [Fact]
+        public void PairsNewWiimotesAndLightsThem()
+        {
+            string keyboard = "11:22:33:44:55:66;Keyboard K380;";
+            using (Daemon daemon = new Daemon("00:1F:32:00:00:01;Nintendo RVL-CNT-01;\n" + keyboard + "\n00:1F:32:00:00:02;Nintendo RVL-CNT-01\n"))
+            {
+                var printed = daemon.WaitFor(Connected, 2);
+                Assert.Equal(2, printed.Count(line => line == Attempting));
+                Assert.DoesNotContain(printed, line => line.Contains("Keyboard"));
+                Assert.Equal(new[] { "00:1F:32:00:00:01;Nintendo RVL-CNT-01;remembered connected leds=1111", keyboard, "00:1F:32:00:00:02;Nintendo RVL-CNT-01;remembered connected leds=1111" }, daemon.ReadRadio());
+            }
+        }
+
+        [Fact]
+        public void DropsTheRadioThatWentAwayAndCarriesOnWithTheNext()
+        {
+            using (Daemon daemon = new Daemon("00:1F:32:00:00:01;Nintendo RVL-CNT-01;\n"))
+            {
+                daemon.WaitFor(Connected);
+                System.IO.File.Delete(daemon.RadioPath);
+                daemon.WaitFor("There is no available BT radio, please connect one");
+                // the first Wiimote was lit already: it keeps the LEDs that a game set since
+                daemon.WriteRadio("00:1F:32:00:00:01;Nintendo RVL-CNT-01;remembered connected leds=1000\n00:1F:32:00:00:02;Nintendo RVL-CNT-01;\n");
+                daemon.WaitFor(Connected, 2);
+                Assert.Equal(new[] { "00:1F:32:00:00:01;Nintendo RVL-CNT-01;remembered connected leds=1000", "00:1F:32:00:00:02;Nintendo RVL-CNT-01;remembered connected leds=1111" }, daemon.ReadRadio());
+            }
+        }
+
+        [Fact]
+        public void ForgetsARememberedWiimoteThatIsNotConnectedAndPairsItAgain()
+        {
+            using (Daemon daemon = new Daemon("00:1F:32:00:00:01;Nintendo RVL-CNT-01;remembered\n00:1F:32:00:00:02;Nintendo RVL-CNT-01;remembered connected leds=1000\n"))
+            {
+                var printed = daemon.WaitFor(Connected);
+                Assert.Equal(new[] { "Nintendo RVL-CNT-01 eliminated", Attempting, Connected }, printed);
+                Assert.Equal("00:1F:32:00:00:01;Nintendo RVL-CNT-01;remembered connected leds=1111", daemon.ReadRadio()[0]);
+            }
+        }
+
+        [Fact]
+        public void ReportsADeviceThatWiimoteLibCannotFind()
+        {
+            using (Daemon daemon = new Daemon("00:1F:32:00:00:01;Nintendo RVL-CNT-01-TR\n"))
+            {
+                daemon.WaitFor("Nintendo RVL-CNT-01-TR connection failed");
+                Assert.Equal("00:1F:32:00:00:01;Nintendo RVL-CNT-01-TR;remembered connected", daemon.ReadRadio()[0]);
+            }
+        }
+    }
+
+    public class CountdownTests
+    {
+        [Fact]
+        public void PromptsThreeTimesTwentySecondsApartThenGivesUp()
+        {
+            using (Daemon daemon = new Daemon("00:1F:32:00:00:01;Nintendo RVL-CNT-01;asleep\n"))
+            {
+                daemon.WaitFor("Please press 1+2 again to complete the connection process", 1, 30);
+                Stopwatch watch = Stopwatch.StartNew();
+                var printed = daemon.WaitFor("Connection failed for the device, please try again.", 1, 70);
+                Assert.InRange(watch.Elapsed.TotalSeconds, 55, 65);
+                Assert.Equal(new[] { "Attempting to connect to Nintendo RVL-CNT-01", "Please press 1+2 again to complete the connection process", "Please press 1+2 again to complete the connection process", "Please press 1+2 again to complete the connection process", "Connection failed for the device, please try again." }, printed.Take(5));
+            }
+        }
+    }
+}
