@@ -132,8 +132,12 @@ namespace InTheHand.Net.Sockets
         {
             RadioFile.Change(DeviceAddress, words =>
             {
-                RadioFile.SetWord(words, "remembered", state);
-                RadioFile.SetWord(words, "connected", state && !words.Contains("asleep"));
+                words.Remove("remembered");
+                words.Remove("connected");
+                if (state)
+                    words.Add("remembered");
+                if (state && !words.Contains("asleep"))
+                    words.Add("connected");
             });
         }
 

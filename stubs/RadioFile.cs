@@ -58,12 +58,5 @@ namespace InTheHand.Net.Bluetooth
             File.WriteAllLines(Path + ".new", lines);
             File.Move(Path + ".new", Path, true);
         }
-
-        public static void SetWord(List<string> words, string word, bool on)
-        {
-            words.Remove(word);
-            if (on)
-                words.Add(word);
-        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using Xunit;
@@ -25,7 +26,7 @@ namespace WiimoteDaemon.Tests
             string keyboard = "11:22:33:44:55:66;Keyboard K380;";
             using (Daemon daemon = new Daemon("00:1F:32:00:00:01;Nintendo RVL-CNT-01;\n" + keyboard + "\n00:1F:32:00:00:02;Nintendo RVL-CNT-01\n"))
             {
-                var printed = daemon.WaitFor(Connected, 2);
+                List<string> printed = daemon.WaitFor(Connected, 2);
                 Assert.Equal(2, printed.Count(line => line == Attempting));
                 Assert.DoesNotContain(printed, line => line.Contains("Keyboard"));
                 Assert.Equal(new[] { "00:1F:32:00:00:01;Nintendo RVL-CNT-01;remembered connected leds=1111", keyboard, "00:1F:32:00:00:02;Nintendo RVL-CNT-01;remembered connected leds=1111" }, daemon.ReadRadio());
@@ -52,7 +53,7 @@ namespace WiimoteDaemon.Tests
         {
             using (Daemon daemon = new Daemon("00:1F:32:00:00:01;Nintendo RVL-CNT-01;remembered\n00:1F:32:00:00:02;Nintendo RVL-CNT-01;remembered connected leds=1000\n"))
             {
-                var printed = daemon.WaitFor(Connected);
+                List<string> printed = daemon.WaitFor(Connected);
                 Assert.Equal(new[] { "Nintendo RVL-CNT-01 eliminated", Attempting, Connected }, printed);
                 Assert.Equal("00:1F:32:00:00:01;Nintendo RVL-CNT-01;remembered connected leds=1111", daemon.ReadRadio()[0]);
             }
@@ -76,11 +77,12 @@ namespace WiimoteDaemon.Tests
         {
             using (Daemon daemon = new Daemon("00:1F:32:00:00:01;Nintendo RVL-CNT-01;asleep\n"))
             {
-                daemon.WaitFor("Please press 1+2 again to complete the connection process", 1, 30);
+                string prompt = "Please press 1+2 again to complete the connection process";
+                daemon.WaitFor(prompt, 1, 30);
                 Stopwatch watch = Stopwatch.StartNew();
-                var printed = daemon.WaitFor("Connection failed for the device, please try again.", 1, 70);
+                List<string> printed = daemon.WaitFor("Connection failed for the device, please try again.", 1, 70);
                 Assert.InRange(watch.Elapsed.TotalSeconds, 55, 65);
-                Assert.Equal(new[] { "Attempting to connect to Nintendo RVL-CNT-01", "Please press 1+2 again to complete the connection process", "Please press 1+2 again to complete the connection process", "Please press 1+2 again to complete the connection process", "Connection failed for the device, please try again." }, printed.Take(5));
+                Assert.Equal(new[] { "Attempting to connect to Nintendo RVL-CNT-01", prompt, prompt, prompt, "Connection failed for the device, please try again." }, printed.Take(5));
             }
         }
     }
