@@ -44,9 +44,13 @@ namespace WiimoteDaemon.Tests
             File.Move(RadioPath + ".test", RadioPath, true);
         }
 
-        public string[] ReadRadio()
+        // Waits until the radio file holds these lines, as the daemon writes it after what it prints.
+        public void WaitForRadio(params string[] lines)
         {
-            return File.ReadAllLines(RadioPath);
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.Elapsed.TotalSeconds < 20 && !File.ReadAllLines(RadioPath).SequenceEqual(lines))
+                Thread.Sleep(50);
+            Assert.Equal(lines, File.ReadAllLines(RadioPath));
         }
 
         // Waits until the daemon has printed the line count times; returns all it printed.

@@ -29,7 +29,7 @@ namespace WiimoteDaemon.Tests
                 List<string> printed = daemon.WaitFor(Connected, 2);
                 Assert.Equal(2, printed.Count(line => line == Attempting));
                 Assert.DoesNotContain(printed, line => line.Contains("Keyboard"));
-                Assert.Equal(new[] { "00:1F:32:00:00:01;Nintendo RVL-CNT-01;remembered connected leds=1111", keyboard, "00:1F:32:00:00:02;Nintendo RVL-CNT-01;remembered connected leds=1111" }, daemon.ReadRadio());
+                daemon.WaitForRadio("00:1F:32:00:00:01;Nintendo RVL-CNT-01;remembered connected leds=1111", keyboard, "00:1F:32:00:00:02;Nintendo RVL-CNT-01;remembered connected leds=1111");
             }
         }
 
@@ -39,12 +39,13 @@ namespace WiimoteDaemon.Tests
             using (Daemon daemon = new Daemon("00:1F:32:00:00:01;Nintendo RVL-CNT-01;\n"))
             {
                 daemon.WaitFor(Connected);
+                daemon.WaitForRadio("00:1F:32:00:00:01;Nintendo RVL-CNT-01;remembered connected leds=1111");
                 System.IO.File.Delete(daemon.RadioPath);
                 daemon.WaitFor("There is no available BT radio, please connect one");
                 // the first Wiimote was lit already: it keeps the LEDs that a game set since
                 daemon.WriteRadio("00:1F:32:00:00:01;Nintendo RVL-CNT-01;remembered connected leds=1000\n00:1F:32:00:00:02;Nintendo RVL-CNT-01;\n");
                 daemon.WaitFor(Connected, 2);
-                Assert.Equal(new[] { "00:1F:32:00:00:01;Nintendo RVL-CNT-01;remembered connected leds=1000", "00:1F:32:00:00:02;Nintendo RVL-CNT-01;remembered connected leds=1111" }, daemon.ReadRadio());
+                daemon.WaitForRadio("00:1F:32:00:00:01;Nintendo RVL-CNT-01;remembered connected leds=1000", "00:1F:32:00:00:02;Nintendo RVL-CNT-01;remembered connected leds=1111");
             }
         }
 
@@ -55,7 +56,7 @@ namespace WiimoteDaemon.Tests
             {
                 List<string> printed = daemon.WaitFor(Connected);
                 Assert.Equal(new[] { "Nintendo RVL-CNT-01 eliminated", Attempting, Connected }, printed);
-                Assert.Equal("00:1F:32:00:00:01;Nintendo RVL-CNT-01;remembered connected leds=1111", daemon.ReadRadio()[0]);
+                daemon.WaitForRadio("00:1F:32:00:00:01;Nintendo RVL-CNT-01;remembered connected leds=1111", "00:1F:32:00:00:02;Nintendo RVL-CNT-01;remembered connected leds=1111");
             }
         }
 
@@ -65,7 +66,7 @@ namespace WiimoteDaemon.Tests
             using (Daemon daemon = new Daemon("00:1F:32:00:00:01;Nintendo RVL-CNT-01-TR\n"))
             {
                 daemon.WaitFor("Nintendo RVL-CNT-01-TR connection failed");
-                Assert.Equal("00:1F:32:00:00:01;Nintendo RVL-CNT-01-TR;remembered connected", daemon.ReadRadio()[0]);
+                daemon.WaitForRadio("00:1F:32:00:00:01;Nintendo RVL-CNT-01-TR;remembered connected");
             }
         }
     }
